@@ -321,6 +321,14 @@ public sealed partial class ProcessAudioCapture : IDisposable
 
     // -------- COM --------
 
+    /// <summary>
+    /// Marks an object as agile: COM may call it on any thread without marshalling.
+    /// </summary>
+    [ComImport, Guid("94EA2B94-E9CC-49E0-C0FF-EE64CA8F5B90"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    public interface IAgileObject
+    {
+    }
+
     [ComImport, Guid("1CB9AD4C-DBFA-4c32-B178-C2F568A703B2"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     public interface IAudioClient
     {

@@ -74,7 +74,7 @@ public sealed class RecordingSession
         {
             try
             {
-                audio = o.Audio == AudioMode.Process
+                audio = o.Audio == AudioMode.Application
                     ? await ProcessAudioCapture.CreateAsync(o.ProcessId, false)
                     : await ProcessAudioCapture.CreateAsync((uint)Environment.ProcessId, true);
             }
