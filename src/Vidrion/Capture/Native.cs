@@ -81,7 +81,7 @@ internal static class Native
         if (length <= 0) return "";
         var text = new char[length + 1];
         int copied = GetWindowTextW(hwnd, text, text.Length);
-        return new string(text, 0, Math.Max(copied, 0));
+        return new string(text, 0, copied);
     }
 
     /// <summary>
