@@ -352,6 +352,8 @@ namespace Vidrion.Capture
                 _vctx?.Dispose();
                 _vdev?.Dispose();
                 _ctx.Dispose();
+                // The WinRT wrapper holds its own reference to the device, so it is closed too.
+                _winrtDevice.Dispose();
                 _device.Dispose();
             }
         }
