@@ -2,7 +2,6 @@ using System;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
-using SharpCap = Windows.Graphics.Capture;
 
 namespace Vidrion.Capture
 {
@@ -47,8 +46,8 @@ namespace Vidrion.Capture
         {
             try
             {
-                var status = await SharpCap.GraphicsCaptureAccess
-                    .RequestAccessAsync(SharpCap.GraphicsCaptureAccessKind.Borderless);
+                await Windows.Graphics.Capture.GraphicsCaptureAccess
+                    .RequestAccessAsync(Windows.Graphics.Capture.GraphicsCaptureAccessKind.Borderless);
             }
             catch
             {
