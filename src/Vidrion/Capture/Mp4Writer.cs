@@ -63,7 +63,7 @@ internal sealed class Mp4Writer : IDisposable
             input.Set(MediaTypeAttributeKeys.DefaultStride, (uint)(width * 4));
 
             using var encoding = MediaFactory.MFCreateAttributes(4);
-            encoding.Set(CodecApiRateControlMode, 1U); // peak constrained VBR
+            encoding.Set(CodecApiRateControlMode, RateControlPeakConstrainedVbr);
             encoding.Set(CodecApiMeanBitRate, bitrate);
             // The peak is 125% of the mean, so 8,000,000 gives 10,000,000. bitrate * 5 stays
             // within uint because ComputeVideoBitrate never returns more than 30 Mbit/s.
