@@ -24,7 +24,7 @@ namespace Vidrion.Capture
                 // Only root windows are kept, so owned popups and child windows never appear in
                 // the list.
                 if (Native.GetAncestor(hwnd, 3) != hwnd) return true; // skip owned/child windows
-                if (((long)Native.GetWindowLongPtrW(hwnd, -20).ToInt64() & 0x80) != 0) return true; // skip tool windows
+                if ((Native.GetWindowLongPtrW(hwnd, -20).ToInt64() & 0x80) != 0) return true; // skip tool windows
 
                 if (Native.DwmGetWindowAttribute(hwnd, 14, out int cloaked, 4) == 0 && cloaked != 0)
                     return true;
