@@ -32,8 +32,7 @@ namespace Vidrion.Capture
                 string title = Native.GetWindowTitle(hwnd);
                 if (string.IsNullOrWhiteSpace(title)) return true;
 
-                uint pid;
-                Native.GetWindowThreadProcessId(hwnd, out pid);
+                Native.GetWindowThreadProcessId(hwnd, out uint pid);
                 if (pid == self) return true;
 
                 // Process names are cached per id, so a program with many windows is looked up
