@@ -74,11 +74,11 @@ public sealed partial class ProcessAudioCapture : IDisposable
             var fmt = new WAVEFORMATEX
             {
                 wFormatTag = 1, // PCM
-                nChannels = 2,
-                nSamplesPerSec = 48000,
+                nChannels = Channels,
+                nSamplesPerSec = SampleRate,
                 wBitsPerSample = 16,
-                nBlockAlign = 4,
-                nAvgBytesPerSec = 48000 * 4,
+                nBlockAlign = BytesPerFrame,
+                nAvgBytesPerSec = SampleRate * BytesPerFrame,
                 cbSize = 0,
             };
             IntPtr pFmt = Marshal.AllocHGlobal(Marshal.SizeOf<WAVEFORMATEX>());
